@@ -17,7 +17,7 @@ namespace VelroTo
 
         #region OXFORD
 
-        static string URL_OxfordApi = "https://od-api.oxforddictionaries.com:443/api/v2/entries/";
+        static string URL_OxfordApi = System.Configuration.ConfigurationManager.AppSettings["OxfordApi"] ?? "https://od-api.oxforddictionaries.com:443/api/v2/entries/";
         
         static string OXFORD_appid = "YOUR_OXFORD_APP_ID";
         static string OXFORD_key = "YOUR_OXFORD_APP_KEY";
@@ -50,7 +50,7 @@ namespace VelroTo
 
         #endregion
 
-        public static readonly string WebService = "https://ebooks-service.example/ws/";
+        public static readonly string WebService = System.Configuration.ConfigurationManager.AppSettings["WebService"] ?? "https://ebooks-service.example/ws/";
         private static string BaseWebURL = "https://ebooks-service.example/";
         public static readonly string URLregistro = BaseWebURL + "Nusr.aspx";
         public static readonly string URLPass = BaseWebURL + "Opass.aspx";

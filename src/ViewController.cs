@@ -1,8 +1,4 @@
 using EmbedIO;
-using EmbedIO.Net;
-using EmbedIO.Utilities;
-using EmbedIO.WebSockets;
-using Swan;
 using System;
 using System.IO;
 using System.Net.WebSockets;

@@ -1,0 +1,74 @@
+// Stand-in for the EpubSharp library (not served by any registry here): EpubReader.Read and the parts of
+// EpubBook that VelroTo reads, handing the reading on to VersOne.Epub.
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml.Linq;
+using EpubSharp.Format;
+using VersOne.Epub.Schema;
+
+namespace EpubSharp
+{
+    public class EpubBook
+    {
+        public EpubFormat Format { get; } = new EpubFormat();
+    }
+
+    public static class EpubReader
+    {
+        public static EpubBook Read(Stream stream, bool leaveOpen)
+        {
+            var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            if (!leaveOpen) stream.Dispose();
+            var book = new EpubBook();
+            using (var zip = new ZipArchive(new MemoryStream(copy.ToArray()), ZipArchiveMode.Read))
+            using (var container = zip.GetEntry("META-INF/container.xml").Open())
+                book.Format.Ocf.RootFilePath = XDocument.Load(container).Descendants()
+                    .First(e => e.Name.LocalName == "rootfile").Attribute("full-path").Value;
+            copy.Position = 0;
+            var ncx = VersOne.Epub.EpubReader.ReadBook(copy).Schema.Epub2Ncx;
+            book.Format.Ncx.NavMap.NavPoints = ncx == null ? new List<NcxNavPoint>() : ncx.NavMap.Items.Select(NcxNavPoint.From).ToList();
+            return book;
+        }
+    }
+}
+
+namespace EpubSharp.Format
+{
+    public class EpubFormat
+    {
+        public OcfDocument Ocf { get; } = new OcfDocument();
+        public EpubNcxDocument Ncx { get; } = new EpubNcxDocument();
+    }
+
+    public class OcfDocument
+    {
+        public string RootFilePath { get; internal set; }
+    }
+
+    public class EpubNcxDocument
+    {
+        public NcxNapMap NavMap { get; } = new NcxNapMap();
+    }
+
+    public class NcxNapMap
+    {
+        public IList<NcxNavPoint> NavPoints { get; internal set; }
+    }
+
+    public class NcxNavPoint
+    {
+        public string NavLabelText { get; private set; }
+        public string ContentSrc { get; private set; }
+        public IList<NcxNavPoint> NavPoints { get; private set; }
+
+        internal static NcxNavPoint From(Epub2NcxNavigationPoint point) => new NcxNavPoint
+        {
+            NavLabelText = point.NavigationLabels.FirstOrDefault()?.Text,
+            ContentSrc = point.Content.Source,
+            NavPoints = point.ChildNavigationPoints.Select(From).ToList()
+        };
+    }
+}
