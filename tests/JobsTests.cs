@@ -108,6 +108,18 @@ namespace VelroTo.Tests
             return Download(Api("a=getremoteitems&prestamo=&perpetuidad=1&vigente=1&descargada=")["rs"].First(l => (string)l["licencia"] == "LIC-PDF-100"));
         }
 
+        static string Shown(Form form, string awaited)
+        {
+            string shown = "";
+            for (int i = 0; i < 150 && !shown.Contains(awaited); i++)
+            {
+                Thread.Sleep(100);
+                if (form.IsHandleCreated)
+                    shown = (string)form.Invoke((Func<string>)(() => form.Controls[0].Text));
+            }
+            return shown;
+        }
+
         [Fact]
         public void Start_WindowShowsTheLoginViewAndClosingItStopsTheServer()
         {
@@ -115,17 +127,15 @@ namespace VelroTo.Tests
             Task server = ServerFixture.Start("http://*:8830", stop.Token);
             var window = (Task)ServerFixture.ProgramType.GetMethod("WaitForUserBreakAsync").Invoke(null, new object[] { (Action)stop.Cancel });
             Form form = null;
-            string shown = "";
-            for (int i = 0; i < 150 && !shown.Contains("<form"); i++)
-            {
-                Thread.Sleep(100);
-                form = form ?? Application.OpenForms.Cast<Form>().FirstOrDefault();
-                if (form != null && form.IsHandleCreated)
-                    shown = (string)form.Invoke((Func<string>)(() => form.Controls[0].Text));
-            }
+            for (int i = 0; i < 100 && form == null; i++, Thread.Sleep(100))
+                form = Application.OpenForms.Cast<Form>().FirstOrDefault();
             Assert.Equal("Spiral Reader", form.Text);
+            string shown = Shown(form, "<form");
             Assert.Contains("<title>Spiral Reader</title>", shown);
             Assert.Contains("name=\"u\"", shown);
+            var browser = (CefSharp.WinForms.ChromiumWebBrowser)form.Controls[0];
+            form.Invoke((Action)(() => browser.Load(LocalData.baseLocalURL + "api/data?a=listLicencia")));
+            Assert.StartsWith("{\"success\":true", Shown(form, "success"));
             form.Invoke((Action)form.Close);
             Assert.True(window.Wait(10000) && server.Wait(10000));
         }
