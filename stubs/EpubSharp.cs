@@ -50,10 +50,10 @@ namespace EpubSharp.Format
 
     public class EpubNcxDocument
     {
-        public NcxNapMap NavMap { get; } = new NcxNapMap();
+        public NcxNavMap NavMap { get; } = new NcxNavMap();
     }
 
-    public class NcxNapMap
+    public class NcxNavMap
     {
         public IList<NcxNavPoint> NavPoints { get; internal set; }
     }
