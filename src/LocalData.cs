@@ -413,6 +413,16 @@ namespace VelroTo {
 
 		const string Ok = "{\"success\":true}";
 
+		static LocalData() {
+			// LiteDB maps a class on its first use; mapping the records here, before requests run at the
+			// same time, keeps two first inserts from racing into an ObjectId _id.
+			BsonMapper.Global.Entity<LibroLocal>();
+			BsonMapper.Global.Entity<LicenciaPage>();
+			BsonMapper.Global.Entity<LicenciaChapterView>();
+			BsonMapper.Global.Entity<LicenciaMarcador>();
+			BsonMapper.Global.Entity<LicenciaEpubMarcador>();
+		}
+
 		static string Fail(string reason) {
 			return JsonConvert.SerializeObject(new { success = false, reason });
 		}
