@@ -23,7 +23,7 @@ namespace EpubSharp
             stream.CopyTo(copy);
             if (!leaveOpen) stream.Dispose();
             var book = new EpubBook();
-            using (var zip = new ZipArchive(new MemoryStream(copy.ToArray()), ZipArchiveMode.Read))
+            using (var zip = new ZipArchive(copy, ZipArchiveMode.Read, true))
             using (var container = zip.GetEntry("META-INF/container.xml").Open())
                 book.Format.Ocf.RootFilePath = XDocument.Load(container).Descendants()
                     .First(e => e.Name.LocalName == "rootfile").Attribute("full-path").Value;
