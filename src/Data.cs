@@ -59,7 +59,7 @@ namespace VelroTo {
 						break;
 					case "getBooksBiblioteca":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=gBBPDF&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + e["idcliente"] + "&o=" + e["bibliosearch"] + "&ep=0&p=" + e["page"] + "&l=" + e["limit"]; 
+						ssource = "?a=gBBPDF&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + e["idcliente"] + "&o=" + System.Net.WebUtility.UrlEncode(e["bibliosearch"]) + "&ep=0&p=" + e["page"] + "&l=" + e["limit"]; 
 						
 						res = Remote.DoRemoteCall(ssource);
 						break;
@@ -111,6 +111,10 @@ namespace VelroTo {
 						break;
 					case "getCitaciones":
 						outStream = LocalData.GetBookFile(e["licencia"], "dcc");
+						if (outStream == null) {
+							res = "{\"success\":false}";
+							break;
+						}
 						StreamReader reader = new StreamReader(outStream);
 						res = reader.ReadToEnd();
 						reader.Close();
@@ -118,7 +122,7 @@ namespace VelroTo {
 						break;
 					case "translate":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=tTt&i=" + LocalData.userkey + "&t=" + LocalData.token + "&l=" + e["lang"] + "&x=" + e["text"];
+						ssource = "?a=tTt&i=" + LocalData.userkey + "&t=" + LocalData.token + "&l=" + e["lang"] + "&x=" + System.Net.WebUtility.UrlEncode(e["text"]);
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "savePageLocal":
@@ -149,7 +153,7 @@ namespace VelroTo {
 						LocalData.SaveMarcadorLocal(Marker);
 
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=uLMarc&l=" + e["licencia"] + "&p=" + e["page"] + "&dt=" + Remote.DtToStringDb(System.DateTime.Now) + "&txt=" + e["texto"] + "&et=" + e["etiqueta"] + "&d=0&u=" + LocalData.userkey + "&t=" + LocalData.token;
+						ssource = "?a=uLMarc&l=" + e["licencia"] + "&p=" + e["page"] + "&dt=" + Remote.DtToStringDb(System.DateTime.Now) + "&txt=" + System.Net.WebUtility.UrlEncode(e["texto"]) + "&et=" + System.Net.WebUtility.UrlEncode(e["etiqueta"]) + "&d=0&u=" + LocalData.userkey + "&t=" + LocalData.token;
 						res = Remote.DoRemoteCall(ssource);
 						res = "{\"success\":true}";
 						break;
@@ -199,7 +203,7 @@ namespace VelroTo {
 						break;
 					case "uusrdata":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + e["nombre"] + "&p=" + e["password"] + "&x=" + e["npassword"];
+						ssource = "?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + System.Net.WebUtility.UrlEncode(e["nombre"]) + "&p=" + System.Net.WebUtility.UrlEncode(e["password"]) + "&x=" + System.Net.WebUtility.UrlEncode(e["npassword"]);
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "gdefnition":
@@ -275,11 +279,10 @@ namespace VelroTo {
 		public async Task GetLocalPortada(string licencia) {
 			if ((HttpContext.Request.Headers["DCReaderHeader"]) != null) {
 				string fullFilePath = LocalData.AppdirPortadas + "\\" + licencia + ".png";
-				FileStream farchivo = new FileStream(fullFilePath, FileMode.Open);
+				using (FileStream farchivo = new FileStream(fullFilePath, FileMode.Open))
 				using (var output = HttpContext.OpenResponseStream()) {
 					await farchivo.CopyToAsync(output);
 				}
-				farchivo.Close();
 			}
 		}
 
@@ -292,6 +295,10 @@ namespace VelroTo {
 		public async Task GetContentFile(string licencia) {
 			if ((HttpContext.Request.Headers["DCReaderHeader"]) != null) {
 				MemoryStream outStream = LocalData.GetBookFile(licencia, "dcf");
+				if (outStream == null) {
+					Response.StatusCode = 404;
+					return;
+				}
 
 				using (var output = HttpContext.OpenResponseStream()) {
 					await outStream.CopyToAsync(output);
@@ -317,12 +324,14 @@ namespace VelroTo {
 			_soundPlayer.Stream = stream;
 
 			synthesizer.SetOutputToNull();
+			synthesizer.Dispose();
 			//Para poder retornar el stream
 			Response.ContentType = "audio/*";
 			Response.ContentLength64 = stream.Length;
 			using (var output = HttpContext.OpenResponseStream()) {
 				await stream.CopyToAsync(output);
 			}
+			_soundPlayer.Dispose();
 		}
 		#endregion
 

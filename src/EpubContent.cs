@@ -60,7 +60,7 @@ namespace VelroTo
             {
                 if (pathsegments[i] == "..")
                 {     
-                    pathsegments[i] = relsegments[(relsize - i)];
+                    pathsegments[i] = string.Join("/", relsegments, 0, relsize - i + 1);
                     hparent++;
                 }
             }
@@ -68,7 +68,7 @@ namespace VelroTo
 
             if(hparent>1)
             {
-                hstop = 0;
+                hstop = hparent - 2;
             }
             for (int i = pathsegments.Length-1; i > hstop; i--)
             {
@@ -102,7 +102,7 @@ namespace VelroTo
                         }
                     }
                 }
-                if (attribute2 != null)
+                if (attribute2 != null && attribute2.Value.IndexOf("http:") == -1 && attribute2.Value.IndexOf("https:") == -1)
                 {
                     if (attribute2.Value.IndexOf("../") != -1)
                     {
@@ -128,7 +128,7 @@ namespace VelroTo
             scriptcss = "<style>"+
                 "body { padding:20px; } "+
                 ".highlight {"+
-                 "background - color: yellow;"+
+                 "background-color: yellow;"+
                 "}"+
                 "mark {"+
                 "background: yellow;"+
@@ -284,7 +284,7 @@ namespace VelroTo
             MemoryStream cMemoryStream = new MemoryStream();
             while ((line = oreader.ReadLine()) != null)
             {
-                if (line.IndexOf("url") != -1)
+                if (line.IndexOf("url") != -1 && line.IndexOf("http:") == -1 && line.IndexOf("https:") == -1)
                 {
                     var indexp = line.IndexOf("(");
                     var indexf = line.IndexOf(")");
@@ -292,7 +292,7 @@ namespace VelroTo
                     if (indexp != -1 && indexf != -1)
                     {
                         fileorgin = line.Substring(indexp + 1, indexf - indexp - 1);
-                        fileorgin = fileorgin.Replace("\"", "");
+                        fileorgin = fileorgin.Replace("\"", "").Replace("'", "");
                       
                         if (fileorgin.IndexOf("../") != -1)
                         {
@@ -305,7 +305,7 @@ namespace VelroTo
                         line = line.Substring(0, indexp + 1) + fileorgin + line.Substring(indexf);
                     }
                 }
-                oStringBuilder.Append(line);
+                oStringBuilder.AppendLine(line);
             }
             string processedmemory = oStringBuilder.ToString();
             Console.WriteLine(processedmemory);
@@ -323,8 +323,9 @@ namespace VelroTo
             string roots = EpubContent.GetRootEpubPath(book);
             EpubNcxDocument ncxDocument = book.Format.Ncx;
 
-            //get the first point of  table de contents
-            string v = ncxDocument.NavMap.NavPoints.OfType<NcxNavPoint>().FirstOrDefault().ContentSrc;
+            //get the first point of  table de contents, or the first of the spine where there is none
+            string v = ncxDocument?.NavMap.NavPoints.OfType<NcxNavPoint>().FirstOrDefault()?.ContentSrc
+                ?? book.Format.Opf.Manifest.Items.First(item => item.Id == book.Format.Opf.Spine.ItemRefs.First().IdRef).Href;
             return roots + "/" + v;
         }
 

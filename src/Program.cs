@@ -14,8 +14,8 @@ namespace VelroTo
         [STAThread]
         static void Main()
         {
-            // The wildcard host binds port 8820 on every interface, not only localhost.
-            var url = "http://*:8820"; 
+            // Only the window's browser calls the server, so it listens on localhost alone.
+            var url = "http://localhost:8820"; 
             
             LocalData.bindApp = false;
 
@@ -70,11 +70,13 @@ namespace VelroTo
 
         public static async Task WaitForUserBreakAsync(Action cancel)
         {
-            // Task.Yield returns control so Main can start the server task before the window runs;
-            // on the STA thread the rest continues via the thread pool, since a console Main has
-            // no synchronization context.
+            // Task.Yield returns control so Main can wait on both tasks; the rest continues on the
+            // thread pool, so the window runs on a thread of its own in the STA that WinForms needs.
             await Task.Yield();
-            Application.Run(new Form1());
+            var windowThread = new Thread(() => Application.Run(new Form1()));
+            windowThread.SetApartmentState(ApartmentState.STA);
+            windowThread.Start();
+            windowThread.Join();
 
             // Cancelling once the window closes stops RunAsync, so Task.WaitAll in Main returns
             // and the process exits.

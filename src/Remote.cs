@@ -40,6 +40,7 @@ namespace VelroTo
 
                 StreamReader reader = new StreamReader(receiveStream);
                 rs = reader.ReadToEnd();
+                wr.Close();
             }
             catch (Exception e)
             {
@@ -70,6 +71,7 @@ namespace VelroTo
                 
                 StreamReader reader = new StreamReader(receiveStream);
                  rs = reader.ReadToEnd();
+                wr.Close();
             }
             catch (Exception e)
             {

@@ -29,7 +29,7 @@ namespace VelroTo
 
             foreach (var script in scripts)
             {
-                head += $"<script src=\"/script/{script}?v={GetCurrentTimeMillis()}\"></script>";
+                head += $"<script src=\"/script/{SysNet.WebUtility.HtmlEncode(script)}?v={GetCurrentTimeMillis()}\"></script>";
             }
 
             if(filename != "")

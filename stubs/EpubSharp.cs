@@ -1,5 +1,5 @@
 // Stand-in for the EpubSharp library (not served by any registry here): EpubReader.Read and the parts of
-// EpubBook that VelroTo reads, handing the reading on to VersOne.Epub.
+// EpubBook that VelroTo reads (container, NCX, manifest and spine), handing the reading on to VersOne.Epub.
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -28,7 +28,10 @@ namespace EpubSharp
                 book.Format.Ocf.RootFilePath = XDocument.Load(container).Descendants()
                     .First(e => e.Name.LocalName == "rootfile").Attribute("full-path").Value;
             copy.Position = 0;
-            var ncx = VersOne.Epub.EpubReader.ReadBook(copy).Schema.Epub2Ncx;
+            var schema = VersOne.Epub.EpubReader.ReadBook(copy).Schema;
+            var ncx = schema.Epub2Ncx;
+            book.Format.Opf.Manifest.Items = schema.Package.Manifest.Items.Select(item => new OpfManifestItem { Id = item.Id, Href = item.Href }).ToList();
+            book.Format.Opf.Spine.ItemRefs = schema.Package.Spine.Items.Select(item => new OpfSpineItemRef { IdRef = item.IdRef }).ToList();
             book.Format.Ncx.NavMap.NavPoints = ncx == null ? new List<NcxNavPoint>() : ncx.NavMap.Items.Select(NcxNavPoint.From).ToList();
             return book;
         }
@@ -41,6 +44,34 @@ namespace EpubSharp.Format
     {
         public OcfDocument Ocf { get; } = new OcfDocument();
         public EpubNcxDocument Ncx { get; } = new EpubNcxDocument();
+        public OpfDocument Opf { get; } = new OpfDocument();
+    }
+
+    public class OpfDocument
+    {
+        public OpfManifest Manifest { get; } = new OpfManifest();
+        public OpfSpine Spine { get; } = new OpfSpine();
+    }
+
+    public class OpfManifest
+    {
+        public IList<OpfManifestItem> Items { get; internal set; }
+    }
+
+    public class OpfManifestItem
+    {
+        public string Id { get; internal set; }
+        public string Href { get; internal set; }
+    }
+
+    public class OpfSpine
+    {
+        public IList<OpfSpineItemRef> ItemRefs { get; internal set; }
+    }
+
+    public class OpfSpineItemRef
+    {
+        public string IdRef { get; internal set; }
     }
 
     public class OcfDocument

@@ -5,13 +5,15 @@ using System.IO;
 
 namespace System.Speech.Synthesis
 {
-    public class SpeechSynthesizer
+    public class SpeechSynthesizer : IDisposable
     {
         Stream output;
 
         public void SetOutputToWaveStream(Stream audioDestination) => output = audioDestination;
 
         public void SetOutputToNull() => output = null;
+
+        public void Dispose() => output = null;
 
         public void Speak(string textToSpeak)
         {

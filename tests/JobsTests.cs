@@ -37,7 +37,7 @@ namespace VelroTo.Tests
                 for (int i = 0; i < 100 && !Listening(8821); i++)
                     Thread.Sleep(100);
             }
-            Start("http://*:8820", cancel.Token);
+            Start("http://localhost:8820", cancel.Token);
         }
 
         public static Task Start(string url, CancellationToken token)
@@ -102,10 +102,10 @@ namespace VelroTo.Tests
             return Download(Api("a=getOffline&idcliente=1&ndias=7&idlibro=1")["rs"]);
         }
 
-        static string PerpetualPdf()
+        static string Perpetual(string licencia)
         {
             Login();
-            return Download(Api("a=getremoteitems&prestamo=&perpetuidad=1&vigente=1&descargada=")["rs"].First(l => (string)l["licencia"] == "LIC-PDF-100"));
+            return Download(Api("a=getremoteitems&prestamo=&perpetuidad=1&vigente=1&descargada=")["rs"].First(l => (string)l["licencia"] == licencia));
         }
 
         static string Shown(Form form, string awaited)
@@ -124,12 +124,13 @@ namespace VelroTo.Tests
         public void Start_WindowShowsTheLoginViewAndClosingItStopsTheServer()
         {
             var stop = new CancellationTokenSource();
-            Task server = ServerFixture.Start("http://*:8830", stop.Token);
+            Task server = ServerFixture.Start("http://localhost:8830", stop.Token);
             var window = (Task)ServerFixture.ProgramType.GetMethod("WaitForUserBreakAsync").Invoke(null, new object[] { (Action)stop.Cancel });
             Form form = null;
             for (int i = 0; i < 100 && form == null; i++, Thread.Sleep(100))
                 form = Application.OpenForms.Cast<Form>().FirstOrDefault();
             Assert.Equal("Spiral Reader", form.Text);
+            Assert.Equal(ApartmentState.STA, (ApartmentState)form.Invoke((Func<ApartmentState>)(() => Thread.CurrentThread.GetApartmentState())));
             string shown = Shown(form, "<form");
             Assert.Contains("<title>Spiral Reader</title>", shown);
             Assert.Contains("name=\"u\"", shown);
@@ -143,8 +144,9 @@ namespace VelroTo.Tests
         [Fact]
         public void View_ComposesHeadAndBodyAndSkipsNamesOutsideView()
         {
-            string page = Get("/view/?v=login.html,../VelroTo.exe.config&s=lector.js&f=libro");
+            string page = Get("/view/?v=login.html,../VelroTo.exe.config&s=lector.js,notas%22.js&f=libro");
             Assert.Contains("<script src=\"/script/lector.js?v=", page);
+            Assert.Contains("<script src=\"/script/notas&quot;.js?v=", page);
             Assert.Contains("var file=\"libro\";", page);
             Assert.Contains("<body><form", page);
             Assert.DoesNotContain("appSettings", page);
@@ -197,9 +199,9 @@ namespace VelroTo.Tests
         public void UserData_UpdateChangesTheNameAtTheService()
         {
             Login("luis", "luis456");
-            Assert.True((bool)Api("a=uusrdata&nombre=Luis%20G.&password=&npassword=")["success"]);
+            Assert.True((bool)Api("a=uusrdata&nombre=Luis%20%26%20G.&password=&npassword=")["success"]);
             Login("luis", "luis456");
-            Assert.Equal("Luis G.", (string)Api("a=usrdata")["rs"]["nombre"]);
+            Assert.Equal("Luis & G.", (string)Api("a=usrdata")["rs"]["nombre"]);
         }
 
         [Fact]
@@ -223,7 +225,7 @@ namespace VelroTo.Tests
         [Fact]
         public void MyLicences_AreFilteredByTheFlagsAndTheShelf()
         {
-            PerpetualPdf();
+            Perpetual("LIC-PDF-100");
             JToken shelf = Api("a=getremoteitems&prestamo=&perpetuidad=1&vigente=1&descargada=1&shelf=1")["rs"];
             Assert.Contains(shelf, l => (string)l["licencia"] == "LIC-PDF-100");
             Assert.All(shelf, l => Assert.Equal(1, (int)l["perpetuidad"]));
@@ -288,7 +290,7 @@ namespace VelroTo.Tests
         [Fact]
         public void ReadPdf_AnswersTheBookContent()
         {
-            Assert.StartsWith("%PDF-1.4", Get("/api/f/" + PerpetualPdf()));
+            Assert.StartsWith("%PDF-1.4", Get("/api/f/" + Perpetual("LIC-PDF-100")));
         }
 
         [Fact]
@@ -304,7 +306,14 @@ namespace VelroTo.Tests
             Assert.Contains("src=\"" + book + "OEBPS/Images/rio.png\"", chapter);
             Assert.Contains("href=\"" + book + "OEBPS/Text/cap2.xhtml\"", chapter);
             Assert.Contains("<script src=\"/script/mark.min.js\"></script>", chapter);
-            Assert.Contains("url(" + book + "OEBPS/Images/rio.png)", Get("/epubview/" + licencia + "?f=OEBPS/Styles/estilo.css"));
+            string css = Get("/epubview/" + licencia + "?f=OEBPS/Styles/estilo.css");
+            Assert.Contains("h1 { background: url(" + book + "OEBPS/Images/rio.png) no-repeat; }", css);
+            Assert.Contains("h2 { background: url(" + book + "OEBPS/Images/rio.png); }", css);
+            Assert.Contains("p { background: url(https://www.example.com/papel.png); }", css);
+            string nota = Get("/epubview/" + licencia + "?f=OEBPS/Text/notas/nota1.xhtml");
+            Assert.Contains("href=\"" + book + "OEBPS/Text/cap1.xhtml\"", nota);
+            Assert.Contains("src=\"https://www.example.com/rio.png\"", nota);
+            Assert.Contains("<h1 id=\"poema\">", Get("/epubview/" + Perpetual("LIC-EPUB-300")));
             Assert.Equal(Png, Bytes("/epubview/" + licencia + "?f=OEBPS/Images/rio.png").Take(4));
         }
 
@@ -325,7 +334,7 @@ namespace VelroTo.Tests
         {
             string licencia = BorrowedEpub();
             foreach (var page in new[] { 3, 3, 5 })
-                Api($"a=saveMarcador&licencia={licencia}&page={page}&texto=marca{Guid.NewGuid():N}&etiqueta=e");
+                Api($"a=saveMarcador&licencia={licencia}&page={page}&texto=marca{Guid.NewGuid():N}%20%26%20nota&etiqueta=e");
             JToken onPage3 = Api($"a=getPageMarcador&licencia={licencia}&page=3")["rs"];
             Assert.Equal(2, onPage3.Count());
             Assert.True((bool)Api("a=removeMarcador&id=" + onPage3[0]["Id"])["success"]);
@@ -358,7 +367,7 @@ namespace VelroTo.Tests
         public void Translate_AnswersThroughTheService()
         {
             Login();
-            Assert.True((bool)Api("a=translate&lang=en&text=hola")["success"]);
+            Assert.Equal("pan & vino + sal", (string)Api("a=translate&lang=en&text=pan%20%26%20vino%20%2B%20sal")["text"]);
         }
 
         [Fact]
