@@ -249,14 +249,14 @@ namespace VelroTo
                 "</script>";
             var head = doc.DocumentNode.SelectSingleNode("//head");
             var viewport = "<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">";
-            var ulkitstyle = "<link rel=\"stylesheet\" href=\"/ulkit/css/uikit.min.css\" />";
-            var ulkitjs = "<script src=\"/ulkit/js/uikit.min.js\"></script>";
-            var ulkiticonjs = "<script src=\"/ulkit/js/uikit-icons.min.js\"></script>";
+            var uikitstyle = "<link rel=\"stylesheet\" href=\"/uikit/css/uikit.min.css\" />";
+            var uikitjs = "<script src=\"/uikit/js/uikit.min.js\"></script>";
+            var uikiticonjs = "<script src=\"/uikit/js/uikit-icons.min.js\"></script>";
             head.PrependChild(HtmlNode.CreateNode(scriptmarcador));
            
-            head.PrependChild(HtmlNode.CreateNode(ulkiticonjs));
-            head.PrependChild(HtmlNode.CreateNode(ulkitjs));
-            head.PrependChild(HtmlNode.CreateNode(ulkitstyle));
+            head.PrependChild(HtmlNode.CreateNode(uikiticonjs));
+            head.PrependChild(HtmlNode.CreateNode(uikitjs));
+            head.PrependChild(HtmlNode.CreateNode(uikitstyle));
 
             head.PrependChild(HtmlNode.CreateNode(scriptcss));
 

@@ -20,10 +20,10 @@ namespace VelroTo
             string head = $"<meta charset=\"utf-8\" />" +
                 $"<title>Spiral Reader</title>" +
                 $"<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">" +
-                $"<link rel=\"stylesheet\" href=\"/ulkit/css/uikit.min.css\" />" +
+                $"<link rel=\"stylesheet\" href=\"/uikit/css/uikit.min.css\" />" +
                 $"<link rel=\"stylesheet\" href=\"/styles.css?v={GetCurrentTimeMillis()}\" />" +
-                $"<script src=\"/ulkit/js/uikit.min.js\"></script>"+
-                $"<script src=\"/ulkit/js/uikit-icons.min.js\"></script>" +
+                $"<script src=\"/uikit/js/uikit.min.js\"></script>"+
+                $"<script src=\"/uikit/js/uikit-icons.min.js\"></script>" +
                 $"<script src=\"/script/jquery-3.6.0.min.js\"></script>"+
                 $"<script src=\"/script/utils.js?v={GetCurrentTimeMillis()}\"></script>";
 

@@ -156,7 +156,7 @@ namespace VelroTo.Tests
         [Fact]
         public void StaticFiles_AreServedFromWsvAndAnythingElseIsNotFound()
         {
-            Assert.Contains("uikit", Get("/ulkit/css/uikit.min.css"));
+            Assert.Contains("uikit", Get("/uikit/css/uikit.min.css"));
             Assert.Contains("jQuery v3.6.0", Get("/script/jquery-3.6.0.min.js"));
             var error = Assert.Throws<WebException>(() => Get("/script/none.js"));
             Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)error.Response).StatusCode);
