@@ -139,7 +139,7 @@ namespace VelroTo {
 							licencia = e["licencia"],
 							filename = e["filename"]
 						};
-						LocalData.SaveEpbuViewLocal(chapterView);
+						LocalData.SaveEpubViewLocal(chapterView);
 						res = "{\"success\":true}";
 						break;
 					case "saveMarcador":
@@ -169,7 +169,7 @@ namespace VelroTo {
 						res = "{\"success\":true}";
 						break;
 					case "getLastPage":
-						res = LocalData.GetlastPage(e["licencia"]);
+						res = LocalData.GetLastPage(e["licencia"]);
 						break;
 					case "getLastView":
 						res = LocalData.GetLastView(e["licencia"]);
@@ -178,7 +178,7 @@ namespace VelroTo {
 						res = LocalData.GetMarcadorPage(e["licencia"], e["page"]);
 						break;
 					case "getAllMarcador":
-						res = LocalData.GetAllBookmarcador(e["licencia"]);
+						res = LocalData.GetAllBookMarcador(e["licencia"]);
 						break;
 					case "removeMarcador":
 						res = LocalData.RemoveMarcador(Convert.ToInt32(e["id"]));
@@ -187,7 +187,7 @@ namespace VelroTo {
 						res = LocalData.GetEpubMarcador(e["licencia"], e["filename"]);
 						break;
 					case "getAllEpubMarcador":
-						res = LocalData.GetAllEpubmarcador(e["licencia"]);
+						res = LocalData.GetAllEpubMarcador(e["licencia"]);
 						break;
 					case "removeEpubMarcador":
 						res = LocalData.RemoveEpubMarcador(Convert.ToInt32(e["id"]));
@@ -199,7 +199,7 @@ namespace VelroTo {
 						res = LocalData.RemoveItem(e["licencia"]);
 						break;
 					case "usrdata":
-						res = LocalData.GetusrData();
+						res = LocalData.GetUsrData();
 						break;
 					case "uusrdata":
 						Remote.GetRemoteUsrToken();

@@ -138,7 +138,7 @@ namespace VelroTo
                 "}"+
                  "</style>";
             var scriptmark = "<script src=\"/script/mark.min.js\"></script>";
-            var scriptjqery = "<script src=\"/script/jquery-3.6.0.min.js\"></script>";
+            var scriptjquery = "<script src=\"/script/jquery-3.6.0.min.js\"></script>";
             var scriptdebounce = "<script src=\"/script/debounce.js\"></script>";
             var scriptwithinviewport = "<script src=\"/script/withinviewport.js\"></script>";
             var scriptwithinviewport2 = "<script src=\"/script/jquery.withinviewport.js\"></script>";
@@ -264,7 +264,7 @@ namespace VelroTo
             head.PrependChild(HtmlNode.CreateNode(scriptwithinviewport2));
             head.PrependChild(HtmlNode.CreateNode(scriptwithinviewport));
             head.PrependChild(HtmlNode.CreateNode(scriptmark));
-            head.PrependChild(HtmlNode.CreateNode(scriptjqery));
+            head.PrependChild(HtmlNode.CreateNode(scriptjquery));
             head.PrependChild(HtmlNode.CreateNode(viewport));
             var body = doc.DocumentNode.SelectSingleNode("//body");
 
@@ -288,21 +288,21 @@ namespace VelroTo
                 {
                     var indexp = line.IndexOf("(");
                     var indexf = line.IndexOf(")");
-                    string fileorgin = "";
+                    string fileorigin = "";
                     if (indexp != -1 && indexf != -1)
                     {
-                        fileorgin = line.Substring(indexp + 1, indexf - indexp - 1);
-                        fileorgin = fileorgin.Replace("\"", "").Replace("'", "");
+                        fileorigin = line.Substring(indexp + 1, indexf - indexp - 1);
+                        fileorigin = fileorigin.Replace("\"", "").Replace("'", "");
                       
-                        if (fileorgin.IndexOf("../") != -1)
+                        if (fileorigin.IndexOf("../") != -1)
                         {
-                            fileorgin = bPath + licencia + "?f=" + EpubContent.ReplaceRelativePath(fileorgin, fileDirectory);
+                            fileorigin = bPath + licencia + "?f=" + EpubContent.ReplaceRelativePath(fileorigin, fileDirectory);
                         }
                         else
                         {
-                            fileorgin = bPath + licencia + "?f=" + fileDirectory + "/" + fileorgin;
+                            fileorigin = bPath + licencia + "?f=" + fileDirectory + "/" + fileorigin;
                         }
-                        line = line.Substring(0, indexp + 1) + fileorgin + line.Substring(indexf);
+                        line = line.Substring(0, indexp + 1) + fileorigin + line.Substring(indexf);
                     }
                 }
                 oStringBuilder.AppendLine(line);

@@ -19,7 +19,7 @@ namespace VelroTo {
 		/// <value>
 		/// The identifier.
 		/// </value>
-		public int Id { get; set; } //id autinreable
+		public int Id { get; set; } //id autoincrementable
 
 		/// <summary>
 		/// Gets or sets the idlibro.
@@ -201,7 +201,7 @@ namespace VelroTo {
 		/// <value>
 		/// The identifier.
 		/// </value>
-		public int Id { get; set; } //id autinreable
+		public int Id { get; set; } //id autoincrementable
 
 		/// <summary>
 		/// Gets or sets the licencia.
@@ -236,7 +236,7 @@ namespace VelroTo {
 		/// <value>
 		/// The identifier.
 		/// </value>
-		public int Id { get; set; } //id autinreable
+		public int Id { get; set; } //id autoincrementable
 		/// <summary>
 		/// Gets or sets the licencia.
 		/// </summary>
@@ -284,7 +284,7 @@ namespace VelroTo {
 		/// <value>
 		/// The identifier.
 		/// </value>
-		public int Id { get; set; } //id autinreable
+		public int Id { get; set; } //id autoincrementable
 		/// <summary>
 		/// Gets or sets the licencia.
 		/// </summary>
@@ -327,7 +327,7 @@ namespace VelroTo {
 		/// <value>
 		/// The identifier.
 		/// </value>
-		public int Id { get; set; } //id autinreable
+		public int Id { get; set; } //id autoincrementable
 
 		/// <summary>
 		/// Gets or sets the licencia.
@@ -355,7 +355,7 @@ namespace VelroTo {
 		/// <value>
 		/// The identifier.
 		/// </value>
-		public int Id { get; set; } //id autinreable
+		public int Id { get; set; } //id autoincrementable
 		/// <summary>
 		/// Gets or sets the licencia.
 		/// </summary>
@@ -488,7 +488,7 @@ namespace VelroTo {
 			}
 		}
 
-		public static string GetusrData() {
+		public static string GetUsrData() {
 			if (!logged) {
 				using (var db = Db()) {
 					var user = db.GetCollection("usuario").FindAll().FirstOrDefault();
@@ -581,11 +581,11 @@ namespace VelroTo {
 			Save("licenciapages", page);
 		}
 
-		public static string GetlastPage(string licencia) {
+		public static string GetLastPage(string licencia) {
 			return Last<LicenciaPage>("licenciapages", licencia);
 		}
 
-		public static void SaveEpbuViewLocal(LicenciaChapterView view) {
+		public static void SaveEpubViewLocal(LicenciaChapterView view) {
 			Save("licenciaviews", view);
 		}
 
@@ -601,7 +601,7 @@ namespace VelroTo {
 			return Find<LicenciaMarcador>("licenciamarcadores", Query.And(Query.EQ("licencia", licencia), Query.EQ("page", Convert.ToInt32(page))));
 		}
 
-		public static string GetAllBookmarcador(string licencia) {
+		public static string GetAllBookMarcador(string licencia) {
 			return Find<LicenciaMarcador>("licenciamarcadores", Query.EQ("licencia", licencia));
 		}
 
@@ -617,7 +617,7 @@ namespace VelroTo {
 			return Find<LicenciaEpubMarcador>("licenciaepubmarcadores", Query.And(Query.EQ("licencia", licencia), Query.EQ("filename", filename)));
 		}
 
-		public static string GetAllEpubmarcador(string licencia) {
+		public static string GetAllEpubMarcador(string licencia) {
 			return Find<LicenciaEpubMarcador>("licenciaepubmarcadores", Query.EQ("licencia", licencia));
 		}
 

@@ -15,7 +15,7 @@ namespace VelroTo
             return ((DateTime.UtcNow.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond).ToString();
         }
 
-        private string ContructHead(String[] scripts, String filename)
+        private string ConstructHead(String[] scripts, String filename)
         {
             string head = $"<meta charset=\"utf-8\" />" +
                 $"<title>Spiral Reader</title>" +
@@ -80,7 +80,7 @@ namespace VelroTo
                 
             var viewfiles = view != null ? view.Split(',') : new string[] { };
 
-            var output = $"<!DOCTYPE html><head>{ContructHead(scriptFiles, filename)}</head><body>{ConstructBody(viewfiles)}</body>";
+            var output = $"<!DOCTYPE html><head>{ConstructHead(scriptFiles, filename)}</head><body>{ConstructBody(viewfiles)}</body>";
 
             await HttpContext.SendStringAsync(output, "text/html", System.Text.Encoding.UTF8);
         }
