@@ -17,9 +17,9 @@ namespace VelroTo
 			
 			if (request.Url.StartsWith(LocalData.baseLocalURL)) {
 				//Add headers
-				NameValueCollection x = request.Headers;
-				x["DCReaderHeader"] = "JalraTiaHeader";
-				request.Headers = x;
+				NameValueCollection headers = request.Headers;
+				headers["DCReaderHeader"] = "JalraTiaHeader";
+				request.Headers = headers;
 				return CefReturnValue.Continue;
 			}
 			else {

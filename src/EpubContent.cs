@@ -84,33 +84,33 @@ namespace VelroTo
 
             foreach (HtmlNode node in doc.DocumentNode.Descendants())
             {
-                var attribute = node.Attributes["href"];
-                var attribute2 = node.Attributes["src"];
+                var href = node.Attributes["href"];
+                var src = node.Attributes["src"];
 
-                if (attribute != null)
+                if (href != null)
                 {
                     //no hacer nada si es un link externo o es un link interno 
-                    if (attribute.Value.IndexOf("http:") == -1 && attribute.Value.IndexOf("https:") == -1 && attribute.Value.IndexOf("#") != 0)
+                    if (href.Value.IndexOf("http:") == -1 && href.Value.IndexOf("https:") == -1 && href.Value.IndexOf("#") != 0)
                     {
-                        if (attribute.Value.IndexOf("../") != -1)
+                        if (href.Value.IndexOf("../") != -1)
                         {
-                            attribute.Value = bPath + licencia + "?f=" + EpubContent.ReplaceRelativePath(attribute.Value, fileDirectory);
+                            href.Value = bPath + licencia + "?f=" + EpubContent.ReplaceRelativePath(href.Value, fileDirectory);
                         }
                         else
                         {
-                            attribute.Value = bPath + licencia + "?f=" + fileDirectory + "/" + attribute.Value ;
+                            href.Value = bPath + licencia + "?f=" + fileDirectory + "/" + href.Value ;
                         }
                     }
                 }
-                if (attribute2 != null && attribute2.Value.IndexOf("http:") == -1 && attribute2.Value.IndexOf("https:") == -1)
+                if (src != null && src.Value.IndexOf("http:") == -1 && src.Value.IndexOf("https:") == -1)
                 {
-                    if (attribute2.Value.IndexOf("../") != -1)
+                    if (src.Value.IndexOf("../") != -1)
                     {
-                        attribute2.Value = bPath + licencia + "?f=" + EpubContent.ReplaceRelativePath(attribute2.Value, fileDirectory);
+                        src.Value = bPath + licencia + "?f=" + EpubContent.ReplaceRelativePath(src.Value, fileDirectory);
                     }
                     else
                     {
-                        attribute2.Value = bPath + licencia + "?f=" + fileDirectory + "/" + attribute2.Value;
+                        src.Value = bPath + licencia + "?f=" + fileDirectory + "/" + src.Value;
                     }
                 }
             }
@@ -338,19 +338,19 @@ namespace VelroTo
 
             var navpo  = navPoints;
             
-            List<Chapter> math = new List<Chapter>();
+            List<Chapter> chapters = new List<Chapter>();
 
             foreach (var navpoint in navpo)
             {
                 Chapter achapter = new Chapter();
-                achapter.orderid =  math.Count;
+                achapter.orderid =  chapters.Count;
                 achapter.title = navpoint.NavLabelText;
                 achapter.filename = roots + "/" + navpoint.ContentSrc;
-                math.Add(achapter);
-                math = CreateNodeList(navpoint, math,roots);
+                chapters.Add(achapter);
+                chapters = CreateNodeList(navpoint, chapters,roots);
             }
 
-            string strResultTabla = JsonConvert.SerializeObject(math);
+            string strResultTabla = JsonConvert.SerializeObject(chapters);
             return "{\"success\":true,\"rs\":" + strResultTabla + "}";
         }
         static List<Chapter> CreateNodeList(NcxNavPoint navpoint, List<Chapter> listChapters, string ops)

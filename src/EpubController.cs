@@ -15,20 +15,20 @@ namespace VelroTo
             //DCReaderHeader
             if (HttpContext.Request.Headers["DCReaderHeader"] != null)
             {
-                var cnameValueCollection = HttpContext.Request.QueryString;
+                var query = HttpContext.Request.QueryString;
                 string doc = "";
-                if (cnameValueCollection["f"] != null)
+                if (query["f"] != null)
                 {
-                    doc = cnameValueCollection["f"];
+                    doc = query["f"];
                 }
                 else
                 {
                     doc = EpubContent.GetFirstEpubEntry(licencia);
                 }
-                for (int i = 0; i < cnameValueCollection.Count; i++)
+                for (int i = 0; i < query.Count; i++)
                 {
-                    Console.WriteLine(cnameValueCollection.GetKey(i) + "=====");
-                    Console.WriteLine(cnameValueCollection.Get(i) + "=====");
+                    Console.WriteLine(query.GetKey(i) + "=====");
+                    Console.WriteLine(query.Get(i) + "=====");
                 }
                 MemoryStream outStream = LocalData.GetEpubContentFile(licencia, "dcf", doc);
 

@@ -22,12 +22,12 @@ namespace VelroTo
         static string OXFORD_appid = "YOUR_OXFORD_APP_ID";
         static string OXFORD_key = "YOUR_OXFORD_APP_KEY";
 
-        public static string DoOXFORD_Definition(String definition)
+        public static string DoOXFORD_Definition(String word)
         {
             String rs = "";
             try
             {
-                var myReq = WebRequest.Create(URL_OxfordApi + "es/" + definition + "?fields=definitions&strictMatch=false");
+                var myReq = WebRequest.Create(URL_OxfordApi + "es/" + word + "?fields=definitions&strictMatch=false");
                 myReq.Method = "GET";
                 myReq.Timeout = 12000;
                 myReq.ContentType = "application/json";
