@@ -27,7 +27,7 @@ namespace VelroTo {
 			string res = "";
 			string action = query["a"];
 			string ssource = "";
-			if ((HttpContext.Request.Headers["DCReaderHeader"]) != null) {
+			if (HttpContext.Request.Headers["DCReaderHeader"] != null) {
 				MemoryStream outStream;
 				switch (action) {
 					case "login":
@@ -247,7 +247,7 @@ namespace VelroTo {
 		/// <param name="itemkey">itemkey of portada</param>
 		[EmbedIO.Routing.Route(EmbedIO.HttpVerbs.Get, "/rp/{itemkey}")]
 		public async Task GetRemotePortada(string itemkey) {
-			if ((HttpContext.Request.Headers["DCReaderHeader"]) != null) {
+			if (HttpContext.Request.Headers["DCReaderHeader"] != null) {
 				Stream inputStream = Remote.DoRemoteCallBin("?a=gBP&i=" + LocalData.userkey + "&b=" + itemkey + "&t=" + LocalData.token);
 
 				using (var output = HttpContext.OpenResponseStream()) {
@@ -262,7 +262,7 @@ namespace VelroTo {
 		/// <param name="logofile">Logofile name</param>
 		[EmbedIO.Routing.Route(EmbedIO.HttpVerbs.Get, "/rl/{logofile}")]
 		public async Task GetRemoteBiblioLogo(string logofile) {
-			if ((HttpContext.Request.Headers["DCReaderHeader"]) != null) {
+			if (HttpContext.Request.Headers["DCReaderHeader"] != null) {
 				Stream inputStream = Remote.DoRemoteCallBin("?a=gBL&l=" + logofile);
 
 				using (var output = HttpContext.OpenResponseStream()) {
@@ -277,7 +277,7 @@ namespace VelroTo {
 		/// <param name="licencia">licencia of portada</param>
 		[EmbedIO.Routing.Route(EmbedIO.HttpVerbs.Get, "/lp/{licencia}")]
 		public async Task GetLocalPortada(string licencia) {
-			if ((HttpContext.Request.Headers["DCReaderHeader"]) != null) {
+			if (HttpContext.Request.Headers["DCReaderHeader"] != null) {
 				string fullFilePath = LocalData.AppdirPortadas + "\\" + licencia + ".png";
 				using (FileStream farchivo = new FileStream(fullFilePath, FileMode.Open))
 				using (var output = HttpContext.OpenResponseStream()) {
@@ -293,7 +293,7 @@ namespace VelroTo {
 		/// <param name="licencia">The licencia.</param>
 		[EmbedIO.Routing.Route(EmbedIO.HttpVerbs.Get, "/f/{licencia}")]
 		public async Task GetContentFile(string licencia) {
-			if ((HttpContext.Request.Headers["DCReaderHeader"]) != null) {
+			if (HttpContext.Request.Headers["DCReaderHeader"] != null) {
 				MemoryStream outStream = LocalData.GetBookFile(licencia, "dcf");
 				if (outStream == null) {
 					Response.StatusCode = 404;

@@ -281,7 +281,6 @@ namespace VelroTo
             StreamReader oreader = new StreamReader(Ostream);
             string line;
             StringBuilder oStringBuilder = new StringBuilder();
-            MemoryStream cMemoryStream = new MemoryStream();
             while ((line = oreader.ReadLine()) != null)
             {
                 if (line.IndexOf("url") != -1 && line.IndexOf("http:") == -1 && line.IndexOf("https:") == -1)
@@ -336,11 +335,9 @@ namespace VelroTo
             var navPoints = ncxDocument.NavMap.NavPoints;
             string roots = Path.GetDirectoryName(book.Format.Ocf.RootFilePath);
 
-            var navpo  = navPoints;
-            
             List<Chapter> chapters = new List<Chapter>();
 
-            foreach (var navpoint in navpo)
+            foreach (var navpoint in navPoints)
             {
                 Chapter achapter = new Chapter();
                 achapter.orderid =  chapters.Count;
@@ -358,7 +355,7 @@ namespace VelroTo
             foreach (var navPoint in navpoint.NavPoints)
             {
                 Chapter achapter = new Chapter();
-                achapter.orderid = (listChapters.Count);
+                achapter.orderid = listChapters.Count;
                 achapter.title = navPoint.NavLabelText;
                 achapter.filename = ops + "/" + navPoint.ContentSrc;
                 listChapters.Add(achapter);

@@ -63,7 +63,7 @@ namespace VelroTo
             try
             {
 
-                var myReq = WebRequest.Create(WebService + (qstring));
+                var myReq = WebRequest.Create(WebService + qstring);
 
                 WebResponse wr = myReq.GetResponse();
                 Stream receiveStream = wr.GetResponseStream();
@@ -86,7 +86,7 @@ namespace VelroTo
             try
             {
 
-                var myReq = WebRequest.Create(WebService + (qstring));
+                var myReq = WebRequest.Create(WebService + qstring);
 
                 WebResponse wr = myReq.GetResponse();
 
@@ -181,7 +181,7 @@ namespace VelroTo
             using (var db = new LiteDatabase(LocalData.LocalDb))
             {
                 var col = db.GetCollection <LicenciaMarcador>("licenciamarcadores", BsonAutoId.ObjectId);
-                int count = col.Find(x => licencia.Equals(licencia), 0, Int32.MaxValue).Where(t => t.page== Convert.ToInt32(remote.page) && t.licencia == licencia && t.texto==remote.texto).Count();
+                int count = col.Find(x => licencia.Equals(licencia), 0, Int32.MaxValue).Where(t => t.page== remote.page && t.licencia == licencia && t.texto==remote.texto).Count();
                 if (count == 0)
                       {
                     col.Insert(remote);
@@ -227,10 +227,9 @@ namespace VelroTo
             if (cadena != null)
             {
 
-                cadena = cadena.Replace(((char)39).ToString(), ((char)39).ToString() );
-                cadena = cadena.Replace(((char)92).ToString(), ((char)92).ToString() + ((char)92).ToString());
+                cadena = cadena.Replace("\\", "\\\\");
 
-                cadena = Regex.Replace(cadena, ((char)34).ToString(), ((char)92).ToString() + ((char)34).ToString());
+                cadena = Regex.Replace(cadena, "\"", "\\\"");
             }
             return cadena;
 
@@ -248,7 +247,7 @@ namespace VelroTo
             string params_ = "&to=" + lang;
             string uri = host + route + params_;
 
-            string textToTranslate = Newtonsoft.Json.JsonConvert.SerializeObject(new object[] { new { Text = text } });
+            string textToTranslate = JsonConvert.SerializeObject(new object[] { new { Text = text } });
 
 
             WebRequest WebReqObj = WebRequest.Create(uri);
@@ -257,8 +256,7 @@ namespace VelroTo
             WebReqObj.ContentType = "application/json";
 
 
-            byte[] byteText = null;
-            byteText = System.Text.Encoding.UTF8.GetBytes(textToTranslate);
+            byte[] byteText = Encoding.UTF8.GetBytes(textToTranslate);
 
             WebReqObj.ContentLength = byteText.Length;
 
