@@ -312,7 +312,7 @@ namespace VelroTo {
 		/// </summary>
 		/// <param name="text">text to convert to speech</param>
 		[EmbedIO.Routing.Route(EmbedIO.HttpVerbs.Get, "/s/{text}")]
-		public async Task getSpeech(string text) {
+		public async Task GetSpeech(string text) {
 			SpeechSynthesizer synthesizer = new SpeechSynthesizer();
 
 			MemoryStream stream = new MemoryStream();

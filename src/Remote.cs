@@ -94,7 +94,7 @@ namespace VelroTo
 
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return null;
             }
