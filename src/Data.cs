@@ -23,33 +23,33 @@ namespace VelroTo {
 		public async Task GetData() {
 			//Necesario para saber en el navegador que el archivo se maneja con headers
 			Response.ContentType = "application/json";
-			NameValueCollection query = HttpContext.Request.QueryString;
+			NameValueCollection e = HttpContext.Request.QueryString;
 			string res = "";
-			string action = query["a"];
+			string action = e["a"];
 			string ssource = "";
 			if (HttpContext.Request.Headers["DCReaderHeader"] != null) {
 				MemoryStream outStream;
 				switch (action) {
 					case "login":
 						LocalData.CreateUserFolder();
-						res = Remote.DoLogin(query["u"], query["p"], query["s"]);
+						res = Remote.DoLogin(e["u"], e["p"], e["s"]);
 						break;
 					case "getremoteitems":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=gUL&i=" + LocalData.userkey + "&p=" + query["prestamo"] + "&d=" + query["perpetuidad"] + "&v=" + query["vigente"] + "&o=" + query["descargada"] + "&t=" + LocalData.token;
-						if (query["shelf"] != null) {
+						ssource = "?a=gUL&i=" + LocalData.userkey + "&p=" + e["prestamo"] + "&d=" + e["perpetuidad"] + "&v=" + e["vigente"] + "&o=" + e["descargada"] + "&t=" + LocalData.token;
+						if (e["shelf"] != null) {
 							ssource = ssource + "&q=" + LocalData.equipmentid;
 						}
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "validateCode":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=vCD&i=" + LocalData.userkey + "&c=" + query["codigo"] + "&t=" + LocalData.token;
+						ssource = "?a=vCD&i=" + LocalData.userkey + "&c=" + e["codigo"] + "&t=" + LocalData.token;
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "getCode":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=cLC&i=" + LocalData.userkey + "&t=" + LocalData.token + "&ic=" + query["idpromoc"] + "&l=" + query["prestamo"] + "&p=" + query["perpetuidad"] + "&n=" + query["nprestamo"] + "&b=" + query["idlibro"];
+						ssource = "?a=cLC&i=" + LocalData.userkey + "&t=" + LocalData.token + "&ic=" + e["idpromoc"] + "&l=" + e["prestamo"] + "&p=" + e["perpetuidad"] + "&n=" + e["nprestamo"] + "&b=" + e["idlibro"];
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "getBiblioteca":
@@ -59,42 +59,42 @@ namespace VelroTo {
 						break;
 					case "getBooksBiblioteca":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=gBBPDF&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + query["idcliente"] + "&o=" + System.Net.WebUtility.UrlEncode(query["bibliosearch"]) + "&ep=0&p=" + query["page"] + "&l=" + query["limit"]; 
+						ssource = "?a=gBBPDF&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + e["idcliente"] + "&o=" + System.Net.WebUtility.UrlEncode(e["bibliosearch"]) + "&ep=0&p=" + e["page"] + "&l=" + e["limit"]; 
 						
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "getOffline":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=cLB&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + query["idcliente"] + "&n=" + query["ndias"] + "&b=" + query["idlibro"];
+						ssource = "?a=cLB&i=" + LocalData.userkey + "&t=" + LocalData.token + "&c=" + e["idcliente"] + "&n=" + e["ndias"] + "&b=" + e["idlibro"];
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "getLicencia":
-						if (Remote.SaveLibroLocal(query["licencia"], query["itemkey"])) {
+						if (Remote.SaveLibroLocal(e["licencia"], e["itemkey"])) {
 							LibroLocal lbl = new LibroLocal() {
-								idlibro = Convert.ToInt64(query["idlibro"]),
-								prestamo = Convert.ToInt32(query["prestamo"]),
-								perpetuidad = Convert.ToInt32(query["perpetuidad"]),
-								f_licencia = Convert.ToDateTime(query["f_licencia"]),
-								licencia = query["licencia"],
-								itemkey = query["itemkey"],
-								titulo = query["titulo"],
-								subtitulo = query["subtitulo"],
-								autor = query["autor"],
-								editorial = query["editorial"],
-								isbn = query["isbn"],
-								isbnebook = query["isbnebook"],
-								edicion = query["edicion"],
-								anio = query["anio"],
-								descripcion = query["descripcion"],
-								epub = Convert.ToInt32(query["epub"]),
-								f_vencimiento = Convert.ToDateTime(query["f_vencimiento"]),
+								idlibro = Convert.ToInt64(e["idlibro"]),
+								prestamo = Convert.ToInt32(e["prestamo"]),
+								perpetuidad = Convert.ToInt32(e["perpetuidad"]),
+								f_licencia = Convert.ToDateTime(e["f_licencia"]),
+								licencia = e["licencia"],
+								itemkey = e["itemkey"],
+								titulo = e["titulo"],
+								subtitulo = e["subtitulo"],
+								autor = e["autor"],
+								editorial = e["editorial"],
+								isbn = e["isbn"],
+								isbnebook = e["isbnebook"],
+								edicion = e["edicion"],
+								anio = e["anio"],
+								descripcion = e["descripcion"],
+								epub = Convert.ToInt32(e["epub"]),
+								f_vencimiento = Convert.ToDateTime(e["f_vencimiento"]),
 								lastpage = 1,
-								textenabled = Convert.ToInt32(query["textenabled"]),
-								audioenabled = Convert.ToInt32(query["audioenabled"]),
-								idioma = query["idioma"],
-								citacion = Convert.ToInt32(query["citacion"]),
-								p_copia = Convert.ToInt32(query["p_copia"]),
-								p_impresion = Convert.ToInt32(query["p_impresion"])
+								textenabled = Convert.ToInt32(e["textenabled"]),
+								audioenabled = Convert.ToInt32(e["audioenabled"]),
+								idioma = e["idioma"],
+								citacion = Convert.ToInt32(e["citacion"]),
+								p_copia = Convert.ToInt32(e["p_copia"]),
+								p_impresion = Convert.ToInt32(e["p_impresion"])
 							};
 							LocalData.SaveLibroLocal(lbl);
 							res = "{\"success\":true}";
@@ -110,7 +110,7 @@ namespace VelroTo {
 						res = LocalData.GetLocalBooks();
 						break;
 					case "getCitaciones":
-						outStream = LocalData.GetBookFile(query["licencia"], "dcc");
+						outStream = LocalData.GetBookFile(e["licencia"], "dcc");
 						if (outStream == null) {
 							res = "{\"success\":false}";
 							break;
@@ -122,13 +122,13 @@ namespace VelroTo {
 						break;
 					case "translate":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=tTt&i=" + LocalData.userkey + "&t=" + LocalData.token + "&l=" + query["lang"] + "&x=" + System.Net.WebUtility.UrlEncode(query["text"]);
+						ssource = "?a=tTt&i=" + LocalData.userkey + "&t=" + LocalData.token + "&l=" + e["lang"] + "&x=" + System.Net.WebUtility.UrlEncode(e["text"]);
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "savePageLocal":
 						LicenciaPage page = new LicenciaPage() {
-							licencia = query["licencia"],
-							pageview = Convert.ToInt32(query["page"]),
+							licencia = e["licencia"],
+							pageview = Convert.ToInt32(e["page"]),
 							dateview = System.DateTime.Now.ToUniversalTime()
 						};
 						LocalData.SavePageLocal(page);
@@ -136,81 +136,81 @@ namespace VelroTo {
 						break;
 					case "saveViewLocal":
 						LicenciaChapterView chapterView = new LicenciaChapterView() {
-							licencia = query["licencia"],
-							filename = query["filename"]
+							licencia = e["licencia"],
+							filename = e["filename"]
 						};
 						LocalData.SaveEpubViewLocal(chapterView);
 						res = "{\"success\":true}";
 						break;
 					case "saveMarcador":
 						LicenciaMarcador Marker = new LicenciaMarcador() {
-							licencia = query["licencia"],
-							page = Convert.ToInt32(query["page"]),
+							licencia = e["licencia"],
+							page = Convert.ToInt32(e["page"]),
 							datemarcador = System.DateTime.Now.ToUniversalTime(),
-							texto = query["texto"],
-							etiqueta = query["etiqueta"]
+							texto = e["texto"],
+							etiqueta = e["etiqueta"]
 						};
 						LocalData.SaveMarcadorLocal(Marker);
 
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=uLMarc&l=" + query["licencia"] + "&p=" + query["page"] + "&dt=" + Remote.DtToStringDb(System.DateTime.Now) + "&txt=" + System.Net.WebUtility.UrlEncode(query["texto"]) + "&et=" + System.Net.WebUtility.UrlEncode(query["etiqueta"]) + "&d=0&u=" + LocalData.userkey + "&t=" + LocalData.token;
+						ssource = "?a=uLMarc&l=" + e["licencia"] + "&p=" + e["page"] + "&dt=" + Remote.DtToStringDb(System.DateTime.Now) + "&txt=" + System.Net.WebUtility.UrlEncode(e["texto"]) + "&et=" + System.Net.WebUtility.UrlEncode(e["etiqueta"]) + "&d=0&u=" + LocalData.userkey + "&t=" + LocalData.token;
 						res = Remote.DoRemoteCall(ssource);
 						res = "{\"success\":true}";
 						break;
 					case "saveEpubMarcador":
 						LicenciaEpubMarcador EpubMarker = new LicenciaEpubMarcador() {
-							licencia = query["licencia"],
-							filename = query["filename"],
+							licencia = e["licencia"],
+							filename = e["filename"],
 							datemarcador = System.DateTime.Now.ToUniversalTime(),
-							texto = query["texto"],
-							etiqueta = query["etiqueta"]
+							texto = e["texto"],
+							etiqueta = e["etiqueta"]
 						};
 						LocalData.SaveMarcadorEpubLocal(EpubMarker);
 						res = "{\"success\":true}";
 						break;
 					case "getLastPage":
-						res = LocalData.GetLastPage(query["licencia"]);
+						res = LocalData.GetLastPage(e["licencia"]);
 						break;
 					case "getLastView":
-						res = LocalData.GetLastView(query["licencia"]);
+						res = LocalData.GetLastView(e["licencia"]);
 						break;
 					case "getPageMarcador":
-						res = LocalData.GetMarcadorPage(query["licencia"], query["page"]);
+						res = LocalData.GetMarcadorPage(e["licencia"], e["page"]);
 						break;
 					case "getAllMarcador":
-						res = LocalData.GetAllBookMarcador(query["licencia"]);
+						res = LocalData.GetAllBookMarcador(e["licencia"]);
 						break;
 					case "removeMarcador":
-						res = LocalData.RemoveMarcador(Convert.ToInt32(query["id"]));
+						res = LocalData.RemoveMarcador(Convert.ToInt32(e["id"]));
 						break;
 					case "getEpubMarcador":
-						res = LocalData.GetEpubMarcador(query["licencia"], query["filename"]);
+						res = LocalData.GetEpubMarcador(e["licencia"], e["filename"]);
 						break;
 					case "getAllEpubMarcador":
-						res = LocalData.GetAllEpubMarcador(query["licencia"]);
+						res = LocalData.GetAllEpubMarcador(e["licencia"]);
 						break;
 					case "removeEpubMarcador":
-						res = LocalData.RemoveEpubMarcador(Convert.ToInt32(query["id"]));
+						res = LocalData.RemoveEpubMarcador(Convert.ToInt32(e["id"]));
 						break;
 					case "removeItem":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=dL&e=" + LocalData.equipmentid + "&l=" + query["licencia"] + "&i=" + LocalData.userkey + "&t=" + LocalData.token;
+						ssource = "?a=dL&e=" + LocalData.equipmentid + "&l=" + e["licencia"] + "&i=" + LocalData.userkey + "&t=" + LocalData.token;
 						res = Remote.DoRemoteCall(ssource);
-						res = LocalData.RemoveItem(query["licencia"]);
+						res = LocalData.RemoveItem(e["licencia"]);
 						break;
 					case "usrdata":
 						res = LocalData.GetUsrData();
 						break;
 					case "uusrdata":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + System.Net.WebUtility.UrlEncode(query["nombre"]) + "&p=" + System.Net.WebUtility.UrlEncode(query["password"]) + "&x=" + System.Net.WebUtility.UrlEncode(query["npassword"]);
+						ssource = "?a=uUS&u=" + LocalData.userkey + "&t=" + LocalData.token + "&n=" + System.Net.WebUtility.UrlEncode(e["nombre"]) + "&p=" + System.Net.WebUtility.UrlEncode(e["password"]) + "&x=" + System.Net.WebUtility.UrlEncode(e["npassword"]);
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "gdefnition":
-						res = Remote.DoOXFORD_Definition(query["word"]);
+						res = Remote.DoOXFORD_Definition(e["word"]);
 						break;
 					case "checkbook":
-						outStream = LocalData.GetBookFile(query["licencia"], "dci");
+						outStream = LocalData.GetBookFile(e["licencia"], "dci");
 						if (outStream != null) {
 							res = "{\"success\":true}";
 							outStream.Dispose();
@@ -220,18 +220,18 @@ namespace VelroTo {
 						break;
 					case "getremoteCit":
 						Remote.GetRemoteUsrToken();
-						ssource = "?a=gLCit&l=" + query["licencia"] + "&u=" + LocalData.userkey + "&t=" + LocalData.token;
+						ssource = "?a=gLCit&l=" + e["licencia"] + "&u=" + LocalData.userkey + "&t=" + LocalData.token;
 						res = Remote.DoRemoteCall(ssource);
 						break;
 					case "syncMarc":
-						Remote.UpdateLocalMarcadores(query["licencia"]);
+						Remote.UpdateLocalMarcadores(e["licencia"]);
 						break;
 					case "getToken":
 						Remote.GetRemoteUsrToken();
 						res = "{\"t\":\"" + LocalData.token + "\", \"u\":\"" + LocalData.userkey + "\"}";
 						break;
 					case "getEpubIndex":
-						res = EpubContent.GetContentTable(query["licencia"]);
+						res = EpubContent.GetContentTable(e["licencia"]);
 						break;
 					default:
 						break;
